@@ -1,0 +1,39 @@
+using UnityEngine;
+using System.Collections.Generic;
+using Evrario;
+using System.Linq.Expressions;
+
+namespace TensServerObjects
+{
+	/// <summary>
+	/// A table of block templates, each one keyed by name.
+	/// </summary>
+	public class LevelBlocks : ServerObjectDocument
+	{
+		public Dictionary<string, LevelBlockTemplate> blocks;
+
+		protected override void AddMappings ()
+		{
+			base.AddMappings ();
+
+			AddMapping("blocks", () => blocks);
+		}
+	}
+
+	/// <summary>
+	/// A block's type is given by its effect, its direction and an integer value.
+	/// </summary>
+	public class LevelBlockTemplate : ServerObjectBase
+	{
+		public int value;
+		public string effect;
+		public string direction;
+
+		protected override void AddMappings ()
+		{
+			AddMapping("effect", () => effect);
+			AddMapping("direction", () => direction);
+			AddMapping("value", () => value);
+		}
+	}
+}
