@@ -1,14 +1,8 @@
 using UnityEngine;
-using Core.LI.ObjectPooling;
 using Core.Utils;
-using FX;
 using Core.Debugging;
-using Core.LI.Analytics;
 using Core.Localisation;
-using Core;
-using Core.LI.Ads;
 using Core.Ads;
-using Core.Audio;
 using TensServerObjects;
 
 public class GameSettingsUtils : MonoSingleton<GameSettingsUtils>

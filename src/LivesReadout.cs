@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using Core.Utils;
-using Core.Networking;
 using UI;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Core.Networking;
 using Core.Utils;
 using UI;
 using UnityEngine;

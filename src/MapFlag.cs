@@ -1,6 +1,5 @@
 using Core.Analytics;
 using Core.Debugging;
-using Core.DebugComponent;
 using Core.Localisation;
 using Core.Utils;
 using System.Collections;

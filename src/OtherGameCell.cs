@@ -1,7 +1,5 @@
-using Core.Networking;
 using System.Collections;
 using UnityEngine;
-using UnityEngine.Networking;
 
 /// <summary>
 /// Promotional tile for another game, with a remote image and a store link.

@@ -1,5 +1,4 @@
 using Core.Analytics;
-using Core.Networking;
 using Core.Utils;
 using System.Collections;
 using UI;

@@ -5,7 +5,6 @@ using Core.Utils;
 using Core.Facebook;
 using Core.Analytics;
 using Core.Localisation;
-using Core.User;
 
 /// <summary>
 /// Lists friends' leaderboard entries, reusing row instances across refreshes.

@@ -1,7 +1,6 @@
 using System.Collections;
 using UnityEngine;
 using System.IO;
-using Core;
 using Core.Utils;
 using Core.Debugging;
 

@@ -275,7 +275,7 @@ public class StartScreen : UI.Screen
         // The popup shows only for a save written by a build older than
         // RELEASE_NOTES_POPUP_VERSION. A fresh install (null or empty save_version) and a save
         // already stamped with this build never see it.
-        if (lastSaveVersion != "1.3.0.1902" && string.IsNullOrEmpty(lastSaveVersion) == false && Core.Utils.Application.PrecedesVersion(lastSaveVersion, RELEASE_NOTES_POPUP_VERSION) == true)
+        if (lastSaveVersion != "1.3.0.1902" && string.IsNullOrEmpty(lastSaveVersion) == false && Core.Utils.AppVersion.PrecedesVersion(lastSaveVersion, RELEASE_NOTES_POPUP_VERSION) == true)
         {
             ShowReleaseNotesPopup();
         }
@@ -839,7 +839,7 @@ public class StartScreen : UI.Screen
 
     private void PurchasesRestored(ProductManager.PurchaseResult result)
     {
-        if(result == ProductManager.PurchaseResult.PASS)
+        if(result == ProductManager.PurchaseResult.SUCCESS)
         {
             // A successful restore hides the restore button. The no-ads effect is applied only if
             // that product is actually owned.
@@ -858,7 +858,7 @@ public class StartScreen : UI.Screen
         // The loader is hidden on both success and failure. Only success removes the no-ads button
         // and closes the popup.
         m_loader.gameObject.SetActive(false);
-        if (result == ProductManager.PurchaseResult.PASS)
+        if (result == ProductManager.PurchaseResult.SUCCESS)
         {
             MonoSingleton<AdsManager>.Instance.OnPurchasedNoAds();
 
@@ -877,7 +877,7 @@ public class StartScreen : UI.Screen
     {
         m_loader.gameObject.SetActive(false);
 
-        if (result == ProductManager.PurchaseResult.PASS)
+        if (result == ProductManager.PurchaseResult.SUCCESS)
         {
             m_animator.PlayAnimation(ANIM_POPUPEXPERTOUT);
 

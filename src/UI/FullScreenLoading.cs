@@ -1,7 +1,4 @@
-using Core;
-using Core.DebugComponent;
 using Core.Debugging;
-using Core.Networking;
 using Core.Utils;
 using UnityEngine;
 

@@ -2,9 +2,6 @@ using System.Collections;
 
 using UnityEngine;
 using Core.Debugging;
-using Core.Services.PlayerManagement;
-using Core.Model.Events;
-using Core.Services.Network;
 using System;
 
 namespace Core.Utils
