@@ -5,7 +5,6 @@ using Core.Ads;
 using Core.Analytics;
 using UI;
 using System.Collections.Generic;
-using Core;
 using Core.Debugging;
 using Core.Market;
 using TensServerObjects;
@@ -330,7 +329,7 @@ public class GameplayScreen : UI.Screen {
 		// snapshot. After "no thanks", it reuses the snapshot taken in HandleNoMovesLeft.
 		if (LevelManager.Instance.GetLevelNumber() < 0)
 		{
-			if (location == ScoreBar.GameoverLocation.NO_MOVES_LEFT) {
+			if (location == ScoreBar.GameoverLocation.GAME_OVER) {
 				DoScreenShot(ShowShareMoment);
 			} else if (location == ScoreBar.GameoverLocation.VIDEO_NO_THANKS) {
 				ShowShareMoment();
@@ -406,12 +405,10 @@ public class GameplayScreen : UI.Screen {
 		// level.
 		LevelManager.Instance.SetNextLevel();
 		GridPiece.ResetDiceOnGrid();
-		// StartNewLevel runs exactly once: either when the interstitial finishes, or at once if
-		// none was shown.
+		// StartNewLevel runs exactly once, from the callback: when the interstitial finishes, or at
+		// once if none was shown.
 		if (AdsManager.Instance.TryToShowInterstitial("interstitial_next_level", StartNewLevel)) {
 			InterstitialStartedShow();
-		} else {
-			StartNewLevel();
 		}
 	}
 
@@ -534,8 +531,7 @@ public class GameplayScreen : UI.Screen {
 	{
 		OnQuitEvents();
 		PlayAudioClip("ButtonPositive");
-		// When the ad shows, OnQuit runs from its callback. If no ad shows, nothing here calls
-		// OnQuit.
+		// OnQuit runs from the callback: when the ad closes, or at once if no ad shows.
 		if (AdsManager.Instance.TryToShowInterstitial("interstitial_game_over_home", OnQuit))
 		{
 			// The layout is hidden while the interstitial covers the screen.
@@ -663,7 +659,7 @@ public class GameplayScreen : UI.Screen {
 
 	private void NoAdsFinished(ProductManager.PurchaseResult result)
 	{
-		if (result == ProductManager.PurchaseResult.Finished)
+		if (result == ProductManager.PurchaseResult.SUCCESS)
 		{
 			AdsManager.Instance.OnPurchasedNoAds();
 			// The purchase location for analytics is picked in order: timed popup first, then the
@@ -677,7 +673,7 @@ public class GameplayScreen : UI.Screen {
 			{
 				Dispatcher.SendEvent("no_ads_purchased", "location", "challenge_complete");
 			}
-			else if (m_gameOverLocation == ScoreBar.GameoverLocation.NO_MOVES_LEFT || m_gameOverLocation == ScoreBar.GameoverLocation.VIDEO_NO_THANKS)
+			else if (m_gameOverLocation == ScoreBar.GameoverLocation.GAME_OVER || m_gameOverLocation == ScoreBar.GameoverLocation.VIDEO_NO_THANKS)
 			{
 				if (LevelManager.Instance.GetLevelNumber() < 0)
 				{

@@ -1,7 +1,6 @@
 using Core.Ads;
 using Core.Analytics;
 using Core.Market;
-using Core.Networking;
 using Core.Utils;
 using UI;
 using UnityEngine;
@@ -131,7 +130,7 @@ public class PopupNoLives : BaseBehaviour
     {
         TensServerObjects.GameSettings gameSettings = MonoSingleton<GameSettingsManager>.Instance.GetGameSettings();
 
-        if (result == ProductManager.PurchaseResult.Completed)
+        if (result == ProductManager.PurchaseResult.SUCCESS)
         {
             switch (product)
             {

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using Core.Utils;
-using TensProducts;
+using static TensProducts;
 using Core.Market;
 using Core.Localisation;
 using UI;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using Core;
 using UnityEngine;
 using UnityEngine.UI;
 using UI;
@@ -291,7 +290,7 @@ public class ShopScreen : UI.Screen
 	{
 		// A successful purchase equips the skin straight away; it does not go through
 		// ThemeManager.UnlockSkin as the social routes do.
-		if (result == ProductManager.PurchaseResult.eWorked)
+		if (result == ProductManager.PurchaseResult.SUCCESS)
 		{
 			m_currentDiceSkin.SetEquipped(m_currentIndex);
 			UpdateShopItems();
@@ -314,7 +313,7 @@ public class ShopScreen : UI.Screen
 
 	private void OnPurchasedExpertMode(ProductManager.PurchaseResult result)
 	{
-		if (result == ProductManager.PurchaseResult.eWorked)
+		if (result == ProductManager.PurchaseResult.SUCCESS)
 		{
 			m_expertCell.SetActive(false);
 			int num = 1;
@@ -342,7 +341,7 @@ public class ShopScreen : UI.Screen
 
 	private void NoAdsFinished(ProductManager.PurchaseResult result)
 	{
-		if (result == ProductManager.PurchaseResult.eWorked)
+		if (result == ProductManager.PurchaseResult.SUCCESS)
 		{
 			MonoSingleton<AdsManager>.Instance.OnPurchasedNoAds();
 			Dispatcher.SendEvent("no_ads_purchased", "location", "collection_screen");

@@ -35,5 +35,14 @@ namespace TensServerObjects
 			AddMapping("direction", () => direction);
 			AddMapping("value", () => value);
 		}
+
+		/// <summary>
+		/// The direction the document names ("up", "down", "left" or "right"); NONE for any other.
+		/// </summary>
+		public GridPiece.Direction GetDirection()
+		{
+			GridPiece.Direction result;
+			return System.Enum.TryParse(direction, true, out result) ? result : GridPiece.Direction.NONE;
+		}
 	}
 }

@@ -2,7 +2,7 @@ using UnityEngine;
 using System;
 using Evrario;
 using System.Linq.Expressions;
-using TensProducts;
+using static TensProducts;
 
 namespace TensServerObjects
 {
