@@ -50,6 +50,7 @@ public class LivesManager : MonoSingleton<LivesManager>
 	public void AddLife(int lives)
 	{
 		SaveDataManager.SetInt(LIVES_KEY, GetNumLives() + lives);
+		GeneralEvents.SendLifeReplenishedEvent();
 	}
 
 	public void DeductLife()

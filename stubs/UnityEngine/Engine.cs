@@ -83,7 +83,12 @@ namespace UnityHost
             PlayerPrefs.Save();
         }
 
-        private static Behaviour[] Live() => s_behaviours.Where(b => b.m_running && !b.m_destroyed).ToArray();
+        // The project's Script Execution Order: lower runs first, the default is 0.
+        private static readonly Dictionary<Type, int> s_executionOrder = new Dictionary<Type, int>();
+        public static void SetExecutionOrder(Type type, int order) => s_executionOrder[type] = order;
+
+        private static Behaviour[] Live() => s_behaviours.Where(b => b.m_running && !b.m_destroyed)
+            .OrderBy(b => s_executionOrder.TryGetValue(b.GetType(), out int order) ? order : 0).ToArray();
 
         // One frame of the player loop.
         public static void Frame(float deltaTime)
