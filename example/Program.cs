@@ -31,19 +31,8 @@ namespace Example
             {
                 Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "tens-example"));
             }
-            string dataPath = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
-            Directory.CreateDirectory(dataPath);
-
-            // The backend keeps its players beside the device's data, so the next run finds this one.
-            GameServer.BackendServer server = new GameServer.BackendServer { DataFile = Path.Combine(dataPath, "backend.json") };
-            server.Start(0);
-            Environment.SetEnvironmentVariable("EVRARIO_SERVER_URL", server.Url);
-
             RealTime = true;
-            Engine.SetScreenSize(Scenes.Width, Scenes.Height);
-            Scenes.Register();
-            SceneManager.LoadScene(Scenes.FirstScene);
-            Frames(30);
+            GameServer.BackendServer server = Start();
             Console.WriteLine("Tens is running (backend at " + server.Url + "). Type 'help' for the commands.");
 
             bool echo = Console.IsInputRedirected;
@@ -66,13 +55,36 @@ namespace Example
                 }
             }
 
-            // The application closes as Unity's does: the quit message, then every object is destroyed.
+            Close(server);
+            return 0;
+        }
+
+        // Starts the backend stand-in and the game in the data folder UNITY_PERSISTENT_DATA_PATH names.
+        public static GameServer.BackendServer Start()
+        {
+            string dataPath = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+            Directory.CreateDirectory(dataPath);
+
+            // The backend keeps its players beside the device's data, so the next run finds this one.
+            GameServer.BackendServer server = new GameServer.BackendServer { DataFile = Path.Combine(dataPath, "backend.json") };
+            server.Start(0);
+            Environment.SetEnvironmentVariable("EVRARIO_SERVER_URL", server.Url);
+
+            Engine.SetScreenSize(Scenes.Width, Scenes.Height);
+            Scenes.Register();
+            SceneManager.LoadScene(Scenes.FirstScene);
+            Frames(30);
+            return server;
+        }
+
+        // The application closes as Unity's does: the quit message, then every object is destroyed.
+        public static void Close(GameServer.BackendServer server)
+        {
             Engine.SendApplicationQuit();
             foreach (GameObject root in Engine.Roots) UnityEngine.Object.Destroy(root);
             Engine.Frame(0);
             PlayerPrefs.Save();
             server.Stop();
-            return 0;
         }
 
         public static bool Run(string line)
