@@ -29,11 +29,11 @@ namespace Example
         {
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH")))
             {
-                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "tens-example"));
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "dice-example"));
             }
             RealTime = true;
             GameServer.BackendServer server = Start();
-            Console.WriteLine("Tens is running (backend at " + server.Url + "). Type 'help' for the commands.");
+            Console.WriteLine("The game is running (backend at " + server.Url + "). Type 'help' for the commands.");
 
             bool echo = Console.IsInputRedirected;
             string line;

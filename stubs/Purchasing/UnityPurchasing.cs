@@ -1,5 +1,5 @@
 // Stands in for Unity IAP (UnityEngine.Purchasing) over a store that is never paid: every product
-// asked for is listed with the metadata Unity's editor fake store gives, a purchase fails as
+// asked for is listed with a price of $0.99 and its id as title, a purchase fails as
 // declined, a restore finds nothing and no product has a receipt. Only a test may make the store
 // pay, through PurchasingHost.Store.PaysPurchases.
 using System;
@@ -183,7 +183,7 @@ namespace PurchasingHost
         {
             m_listener = listener;
             products = new ProductCollection(definitions.ConvertAll(d => new Product(d,
-                new ProductMetadata("$0.01", "Fake title for " + d.id, "Fake description", "USD", 0.01m))).ToArray());
+                new ProductMetadata("$0.99", d.id, d.id, "USD", 0.99m))).ToArray());
             foreach (Product product in products.all)
             {
                 if (s_owned.Contains(product.definition.id))
@@ -234,8 +234,8 @@ namespace PurchasingHost
 
         private static void GiveReceipt(Product product)
         {
-            product.transactionID = "fake-" + (++s_transactions);
-            product.receipt = "{\"Store\":\"fake\",\"TransactionID\":\"" + product.transactionID + "\",\"Payload\":\"ThisIsFakeReceiptData\"}";
+            product.transactionID = "standin-" + (++s_transactions);
+            product.receipt = "{\"Store\":\"standin\",\"TransactionID\":\"" + product.transactionID + "\"}";
         }
     }
 }

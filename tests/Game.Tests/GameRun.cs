@@ -14,7 +14,7 @@ namespace Game.Tests
     /// </summary>
     public sealed class GameRun : IDisposable
     {
-        public readonly string DataPath = Path.Combine(Path.GetTempPath(), "tens-test-" + Guid.NewGuid().ToString("N"));
+        public readonly string DataPath = Path.Combine(Path.GetTempPath(), "dice-test-" + Guid.NewGuid().ToString("N"));
         public GameServer.BackendServer Server;
 
         public GameRun()
