@@ -53,7 +53,12 @@ namespace GameServer
         // Changes a player's save on the server side, as another device would.
         public void SetSave(string playerId, JsonObject data)
         {
-            lock (m_lock) m_saves[playerId] = Copy(data);
+            lock (m_lock)
+            {
+                m_saves[playerId] = Copy(data);
+                // Kept in the data file too, so a restart's server finds it as it would the game's own saves.
+                if (DataFile != null) File.WriteAllText(DataFile, Snapshot().ToJsonString());
+            }
         }
 
         public void Start(int port = 0)
@@ -246,7 +251,6 @@ namespace GameServer
                 ["id"] = id,
                 ["locale"] = locale,
                 ["country"] = null,
-                ["acquisition"] = new JsonArray(),
                 ["created"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
             };
             m_players[id] = player;
@@ -264,10 +268,11 @@ namespace GameServer
                 }
             }
 
-            // An attribution replaces the one of the same campaign (organic ones have none).
+            // A player has no acquisition until the first is recorded; one replaces the record of
+            // the same campaign (organic ones have none).
             if (args["acquisition"] is JsonObject acquisition)
             {
-                JsonArray list = player["acquisition"] as JsonArray;
+                JsonArray list = player["acquisition"] as JsonArray ?? (JsonArray)(player["acquisition"] = new JsonArray());
                 string campaignHash = Text(acquisition["campaign_hash"]);
                 JsonNode same = list.FirstOrDefault(item => Text(item["campaign_hash"]) == campaignHash && (campaignHash != null || Text(item["status"]) == Text(acquisition["status"])));
                 if (same != null)
