@@ -171,7 +171,7 @@ namespace Game.Tests
         {
             using (GameRun run = new GameRun())
             {
-                const string plugin = "com.kwaleeplugins.localnotification.LocalNotification.";
+                const string plugin = "com.example.localnotification.LocalNotification.";
                 run.Run("wait 1");
                 int calls = Engine.AndroidCalls.Count;
                 run.Run("pause");

@@ -8,7 +8,7 @@ namespace Core.Utils
     /// </summary>
     public class LocalPushNotification
     {
-        private const string PLUGIN_CLASS = "com.kwaleeplugins.localnotification.LocalNotification";
+        private const string PLUGIN_CLASS = "com.example.localnotification.LocalNotification";
 
         private static int s_lastID;
 
