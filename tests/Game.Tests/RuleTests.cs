@@ -330,6 +330,7 @@ namespace Game.Tests
                 Assert.Equal(new[] { 500, 50, 4, 3, 3, 40, 2, 7, 1 }, merged);
                 Assert.Equal(500, announced);
                 // The merged save goes back to the server.
+                run.WaitFor(() => (int)run.Server.Saves[player]["highscore-2"] == 50);
                 Assert.Equal(50, (int)run.Server.Saves[player]["highscore-2"]);
                 Assert.Equal("", run.Errors);
             }
@@ -472,7 +473,8 @@ namespace Game.Tests
                 Assert.Null(Acquisition()[0]["campaign_hash"]);
 
                 string spring = "native AppsFlyerTrackerCallbacks didReceiveConversionData {\"af_status\":\"Non-organic\",\"media_source\":\"facebook\",\"campaign\":\"spring\"}";
-                run.Run(spring, "wait 1");
+                run.Run(spring);
+                run.WaitFor(() => Acquisition().Count == 2);
                 JsonNode paid = Acquisition()[1];
                 Assert.Equal("Non-organic", (string)paid["status"]);
                 Assert.Equal(Md5("spring"), (string)paid["campaign_hash"]);

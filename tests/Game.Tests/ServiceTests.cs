@@ -114,7 +114,7 @@ namespace Game.Tests
                     Assert.Equal("FR", (string)run.Server.GetPlayer(id)["country"]);
 
                     run.Run("native AppsFlyerTrackerCallbacks didReceiveConversionData {\"af_status\":\"Non-organic\",\"media_source\":\"facebook\",\"campaign\":\"spring\"}");
-                    Func<JsonNode> spring = () => run.Server.GetPlayer(id)["acquisition"].AsArray().FirstOrDefault(a => (string)a["campaign"] == "spring");
+                    Func<JsonNode> spring = () => run.Server.GetPlayer(id)["acquisition"]?.AsArray().FirstOrDefault(a => (string)a["campaign"] == "spring");
                     run.WaitFor(() => spring() != null);
                     Assert.Equal("facebook", (string)spring()["source"]);
                     Assert.Equal("Non-organic", (string)spring()["status"]);
