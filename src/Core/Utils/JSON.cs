@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Globalization;
 using System.Text;
+using System.Text.Json;
 
 namespace Core.Utils
 {
@@ -14,18 +15,18 @@ namespace Core.Utils
     {
         public static object JsonDecode(string json)
         {
-            if (json == null)
+            // Anything but one whole value (bad syntax, trailing text) decodes as null.
+            try
+            {
+                using (JsonDocument document = JsonDocument.Parse(json ?? "null"))
+                {
+                    return Decode(document.RootElement);
+                }
+            }
+            catch (JsonException)
             {
                 return null;
             }
-
-            int index = 0;
-            bool success = true;
-            object value = ParseValue(json, ref index, ref success);
-            SkipWhitespace(json, ref index);
-
-            // Anything but one whole value (bad syntax, trailing text) decodes as null.
-            return success && index == json.Length ? value : null;
         }
 
         public static string JsonEncode(object value)
@@ -37,205 +38,38 @@ namespace Core.Utils
 
         #region Decode
 
-        private static object ParseValue(string json, ref int index, ref bool success)
+        private static object Decode(JsonElement element)
         {
-            SkipWhitespace(json, ref index);
-
-            if (index >= json.Length)
+            switch (element.ValueKind)
             {
-                success = false;
-                return null;
-            }
-
-            char c = json[index];
-
-            if (c == '{') return ParseObject(json, ref index, ref success);
-            if (c == '[') return ParseArray(json, ref index, ref success);
-            if (c == '"') return ParseString(json, ref index, ref success);
-            if (c == '-' || char.IsDigit(c)) return ParseNumber(json, ref index, ref success);
-            if (TryWord(json, ref index, "true")) return true;
-            if (TryWord(json, ref index, "false")) return false;
-            if (TryWord(json, ref index, "null")) return null;
-
-            success = false;
-            return null;
-        }
-
-        private static Hashtable ParseObject(string json, ref int index, ref bool success)
-        {
-            Hashtable table = new Hashtable();
-            index++;
-            SkipWhitespace(json, ref index);
-
-            if (index < json.Length && json[index] == '}')
-            {
-                index++;
-                return table;
-            }
-
-            while (success)
-            {
-                SkipWhitespace(json, ref index);
-                if (index >= json.Length || json[index] != '"')
-                {
-                    success = false;
-                    break;
-                }
-
-                string key = ParseString(json, ref index, ref success);
-                SkipWhitespace(json, ref index);
-                if (!success || index >= json.Length || json[index] != ':')
-                {
-                    success = false;
-                    break;
-                }
-
-                index++;
-                table[key] = ParseValue(json, ref index, ref success);
-                if (!EndOfItem(json, ref index, '}', ref success))
-                {
-                    break;
-                }
-            }
-
-            return table;
-        }
-
-        private static ArrayList ParseArray(string json, ref int index, ref bool success)
-        {
-            ArrayList list = new ArrayList();
-            index++;
-            SkipWhitespace(json, ref index);
-
-            if (index < json.Length && json[index] == ']')
-            {
-                index++;
-                return list;
-            }
-
-            while (success)
-            {
-                list.Add(ParseValue(json, ref index, ref success));
-                if (!EndOfItem(json, ref index, ']', ref success))
-                {
-                    break;
-                }
-            }
-
-            return list;
-        }
-
-        /// <summary>
-        /// After an item: true on a comma (another item follows), false on the closing bracket or an error.
-        /// </summary>
-        private static bool EndOfItem(string json, ref int index, char close, ref bool success)
-        {
-            SkipWhitespace(json, ref index);
-
-            if (success && index < json.Length && (json[index] == ',' || json[index] == close))
-            {
-                return json[index++] == ',';
-            }
-
-            success = false;
-            return false;
-        }
-
-        private static string ParseString(string json, ref int index, ref bool success)
-        {
-            StringBuilder builder = new StringBuilder();
-            index++;
-
-            while (index < json.Length)
-            {
-                char c = json[index++];
-
-                if (c == '"')
-                {
-                    return builder.ToString();
-                }
-
-                if (c != '\\')
-                {
-                    builder.Append(c);
-                    continue;
-                }
-
-                if (index >= json.Length)
-                {
-                    break;
-                }
-
-                c = json[index++];
-                switch (c)
-                {
-                    case 'b': builder.Append('\b'); break;
-                    case 'f': builder.Append('\f'); break;
-                    case 'n': builder.Append('\n'); break;
-                    case 'r': builder.Append('\r'); break;
-                    case 't': builder.Append('\t'); break;
-                    case 'u':
-                        int code;
-                        if (index + 4 > json.Length || !int.TryParse(json.Substring(index, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code))
-                        {
-                            success = false;
-                            return null;
-                        }
-                        builder.Append((char)code);
-                        index += 4;
-                        break;
-                    default: builder.Append(c); break;
-                }
-            }
-
-            success = false;
-            return null;
-        }
-
-        private static object ParseNumber(string json, ref int index, ref bool success)
-        {
-            int start = index;
-            while (index < json.Length && "+-0123456789.eE".IndexOf(json[index]) >= 0)
-            {
-                index++;
-            }
-
-            string number = json.Substring(start, index - start);
-
-            int intValue;
-            long longValue;
-            float floatValue;
-            if (number.IndexOfAny(new char[] { '.', 'e', 'E' }) < 0)
-            {
-                if (int.TryParse(number, NumberStyles.Integer, CultureInfo.InvariantCulture, out intValue)) return intValue;
-                if (long.TryParse(number, NumberStyles.Integer, CultureInfo.InvariantCulture, out longValue)) return longValue;
-            }
-
-            if (float.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out floatValue))
-            {
-                return floatValue;
-            }
-
-            success = false;
-            return null;
-        }
-
-        private static bool TryWord(string json, ref int index, string word)
-        {
-            if (string.CompareOrdinal(json, index, word, 0, word.Length) == 0)
-            {
-                index += word.Length;
-                return true;
-            }
-
-            return false;
-        }
-
-        private static void SkipWhitespace(string json, ref int index)
-        {
-            while (index < json.Length && char.IsWhiteSpace(json[index]))
-            {
-                index++;
+                case JsonValueKind.Object:
+                    Hashtable table = new Hashtable();
+                    foreach (JsonProperty property in element.EnumerateObject())
+                    {
+                        table[property.Name] = Decode(property.Value);
+                    }
+                    return table;
+                case JsonValueKind.Array:
+                    ArrayList list = new ArrayList();
+                    foreach (JsonElement item in element.EnumerateArray())
+                    {
+                        list.Add(Decode(item));
+                    }
+                    return list;
+                case JsonValueKind.String:
+                    return element.GetString();
+                case JsonValueKind.Number:
+                    int intValue;
+                    long longValue;
+                    if (element.TryGetInt32(out intValue)) return intValue;
+                    if (element.TryGetInt64(out longValue)) return longValue;
+                    return element.GetSingle();
+                case JsonValueKind.True:
+                    return true;
+                case JsonValueKind.False:
+                    return false;
+                default:
+                    return null;
             }
         }
 
