@@ -144,7 +144,7 @@ namespace Game.Tests
                 Assert.Equal("", run.Show("PopupDiceUnlockWidget"));
 
                 run.Run("tap StartScreen.OnRateUsPressed", "wait 1");
-                Assert.Contains("market://details?id=com.example.tens", Engine.OpenedUrls);
+                Assert.Contains("market://details?id=com.example.dice", Engine.OpenedUrls);
                 Assert.Contains("DiceName (540,1210) \"Five Star\"", run.Show("PopupDiceUnlockWidget"));
                 Assert.True(ThemeManager.Instance.HasUnlockedDiceSkin(ThemeManager.Instance.GetRateUsDiceSkin()));
                 Assert.Equal("", run.Errors);

@@ -67,7 +67,7 @@ namespace Game.Tests
                 run.Run("tap RatingWidget.OnStarPressed 5");
                 Assert.Contains("\"Thanks for all the stars!\"", run.Show("RatingWidget(Clone)"));
                 run.Run("tap RatingWidget.OnConfirmPressed");
-                Assert.Equal("market://details?id=com.example.tens", Engine.OpenedUrls.Last());
+                Assert.Equal("market://details?id=com.example.dice", Engine.OpenedUrls.Last());
                 Assert.True(ThemeManager.Instance.HasUnlockedDiceSkin(ThemeManager.Instance.GetRateUsDiceSkin()));
                 Assert.True(RateAppManager.Instance.IsAppReviewed());
                 Assert.Equal("", run.Errors);
@@ -90,7 +90,7 @@ namespace Game.Tests
                 run.Run("tap PopupShareMoment.PressedShare", "wait 0.1");
                 string share = Assert.Single(Engine.AndroidCalls.Skip(calls));
                 Assert.StartsWith("com.kwaleeplugins.nativeshare.Sharing.PostImage(", share);
-                Assert.Contains(", https://example.com/tens, ", share);
+                Assert.Contains(", https://example.com/dice, ", share);
                 Assert.True(new FileInfo(share.Split(", ").Last().TrimEnd(')')).Length > 0);
 
                 run.Run("tap PopupShareMoment.PressedOutSide", "wait 1");
