@@ -122,6 +122,7 @@ namespace Example
 
         const string Help =
             "tap Type.Method [@name|#n] [arg]   call a public method of a live component (of the object, an ancestor or a text named so)\n" +
+            "tap CloseButton.OnClick @popup     press the close button a scene wires to a popup (ReleaseNotesPopup, NoConnectionPopup)\n" +
             "drag x1 y1 x2 y2 [frames]          press at a screen point, move to another over the frames (10), release\n" +
             "click x y                          press and release at a screen point\n" +
             "back                               press the back key\n" +
@@ -191,6 +192,13 @@ namespace Example
 
             Component component = live[0];
             object[] parameters = argument == null ? new object[0] : new[] { Convert(argument, method.GetParameters()[0].ParameterType) };
+            // A button that is not interactable does not fire its onClick.
+            Button button = component.GetComponent<Button>();
+            if (button != null && !button.interactable)
+            {
+                Console.WriteLine("not tapped: the button of " + PathOf(component.transform) + " is off");
+                return;
+            }
             Console.WriteLine("tapped " + type.Name + "." + method.Name + " on " + PathOf(component.transform));
             method.Invoke(component, parameters);
         }

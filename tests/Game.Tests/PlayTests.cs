@@ -32,6 +32,8 @@ namespace Game.Tests
                 start = run.Show("StartScreen(Clone)");
                 Assert.Contains("HighScore (540,1460) \"25\"", start);
                 Assert.Contains("ReleaseNotesPopup", start);
+                run.Run("tap CloseButton.OnClick @ReleaseNotesPopup");
+                Assert.DoesNotContain("ReleaseNotesPopup", run.Show("StartScreen(Clone)"));
                 Assert.Equal(id, (string)Assert.Single(run.Server.Players)["id"]);
                 Assert.True(fetched());
                 Assert.Equal("1.3.0.1902", SaveDataManager.GetString("save_version"));
@@ -251,6 +253,8 @@ namespace Game.Tests
                 string map = run.Show("ChallengeScreen(Clone)");
                 Assert.Contains("Stars (840,1840) \"13\"", map);
                 Assert.Contains("TotalStars (990,1840) \"33\"", map);
+                run.Run("tap LevelTile.OnPressedCell @12");
+                Assert.Null(Object.FindObjectOfType<GameplayScreen>());
 
                 // Dragged to the last chunk and back: the chunks swap, the one beyond is dropped.
                 run.Run("drag 540 1500 540 300", "wait 2", "drag 540 300 540 1500", "wait 2");
