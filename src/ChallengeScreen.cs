@@ -308,7 +308,7 @@ public class ChallengeScreen : UI.Screen
     {
         if( m_middleChunk != null )
         {
-            m_middleChunk.Configure( m_levels, m_middleLevelChunkIndex, OnLevelClicked );
+            m_middleChunk.Configure( m_levels, m_middleLevelChunkIndex, OnLevelClicked, TransitionToNextPlayable );
         }
     }
     
@@ -316,7 +316,7 @@ public class ChallengeScreen : UI.Screen
     {
         if( m_topChunk != null )
         {
-            m_topChunk.Configure( m_levels, m_middleLevelChunkIndex+1, OnLevelClicked );
+            m_topChunk.Configure( m_levels, m_middleLevelChunkIndex+1, OnLevelClicked, TransitionToNextPlayable );
             // Sibling order sets the draw order among the three chunks. This needs to be redone
             // after every chunk rotation.
             m_topChunk.transform.SetAsFirstSibling();
@@ -327,7 +327,7 @@ public class ChallengeScreen : UI.Screen
     {
         if( m_bottomChunk != null )
         {
-	        m_bottomChunk.Configure( m_levels, m_middleLevelChunkIndex-1, OnLevelClicked );
+	        m_bottomChunk.Configure( m_levels, m_middleLevelChunkIndex-1, OnLevelClicked, TransitionToNextPlayable );
             m_bottomChunk.transform.SetAsLastSibling();
         }
     }

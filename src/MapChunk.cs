@@ -49,7 +49,7 @@ public class MapChunk : MonoBehaviour
         return m_background.color;
     }
 
-    public void Configure(TensServerObjects.LevelSettings[] levels, int chunkIndex, Action<int> onLevelClicked, Action onCompletedChunk = null)
+    public void Configure(TensServerObjects.LevelSettings[] levels, int chunkIndex, Action<int> onLevelClicked, Action onCompletedChunk)
     {
         if (chunkIndex >= 0)
         {

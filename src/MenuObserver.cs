@@ -12,6 +12,7 @@ public enum Operator
 /// Observers register interests in triggers the game fires with a value; an interest whose
 /// operator and value the fired value meets notifies its observer with the interest's data. The
 /// last value of each trigger is kept, so interests registered later still hear earlier fires.
+/// An interest met while its screen is not showing waits until that screen shows.
 /// </summary>
 public class MenuObserver : MonoSingleton<MenuObserver>
 {
@@ -48,6 +49,7 @@ public class MenuObserver : MonoSingleton<MenuObserver>
 
 	private List<Observer> m_observers = new List<Observer>();
 	private Dictionary<Triggers, int> m_lastValues = new Dictionary<Triggers, int>();
+	private List<KeyValuePair<Observer, Interest>> m_waiting = new List<KeyValuePair<Observer, Interest>>();
 
 	/// <summary>
 	/// Each start counts as a session; the count starts again with a new build.
@@ -71,6 +73,7 @@ public class MenuObserver : MonoSingleton<MenuObserver>
 	public void RegisterInterests(Observer observer)
 	{
 		m_observers.RemoveAll(other => other.name == observer.name);
+		m_waiting.RemoveAll(waiting => waiting.Key.name == observer.name);
 		m_observers.Add(observer);
 
 		foreach (KeyValuePair<Triggers, int> fired in new List<KeyValuePair<Triggers, int>>(m_lastValues))
@@ -89,15 +92,38 @@ public class MenuObserver : MonoSingleton<MenuObserver>
 		}
 	}
 
-	private static void Notify(Observer observer, Triggers trigger, int value)
+	private void Notify(Observer observer, Triggers trigger, int value)
 	{
 		foreach (Interest interest in observer.interests)
 		{
 			bool met = interest.op == Operator.EQUAL ? value == interest.value : value > interest.value;
 			if (interest.trigger == trigger && met)
 			{
-				observer.observerInterface.Notify(interest.data);
+				m_waiting.Add(new KeyValuePair<Observer, Interest>(observer, interest));
 			}
 		}
+		NotifyShowing();
+	}
+
+	protected override void Update()
+	{
+		base.Update();
+		NotifyShowing();
+	}
+
+	private void NotifyShowing()
+	{
+		foreach (KeyValuePair<Observer, Interest> waiting in m_waiting.ToArray())
+		{
+			if (IsShowing(waiting.Value.screen) && m_waiting.Remove(waiting))
+			{
+				waiting.Key.observerInterface.Notify(waiting.Value.data);
+			}
+		}
+	}
+
+	private static bool IsShowing(ScreenID screen)
+	{
+		return screen == ScreenID.START_SCREEN && FindObjectOfType<StartScreen>() != null;
 	}
 }

@@ -262,6 +262,15 @@ namespace Game.Tests
                 run.Run("tap ChallengeScreen.OnBackClicked", "wait 1");
                 Assert.Null(Object.FindObjectOfType<ChallengeScreen>());
                 Assert.Contains("PlayButton", run.Show("StartScreen(Clone)"));
+
+                // Level 10 just completed: its tile plays its stars, then the map scrolls on to 11-20.
+                LevelManager.Instance.SetCurrentLevel(9);
+                LevelManager.Instance.SetCurrentLevelComplete(3);
+                run.Run("tap StartScreen.OnAdventurePressed", "wait 0.1");
+                Assert.Equal("Star-1to3", Tile("10"));
+                Assert.Contains("LevelName (380,595) \"11\"", run.Show("Map"));
+                run.Run("wait 2");
+                Assert.Contains("LevelName (380,75) \"11\"", run.Show("Map"));
                 Assert.Equal("", run.Errors);
             }
         }

@@ -48,9 +48,11 @@ namespace Game.Tests
                 run.Restart();
                 run.Run("wait 1");
                 Assert.False(Active<RatingWidget>());
-                SaveDataManager.SetInt("times_beaten_highscore", 1);
-                EndlessGameOver(run);
-                run.Run("tap GameplayScreen.OnNoThanksPressed", "wait 1", "tap GameplayScreen.OnGameOverHomePressed", "wait 2");
+                // A completed challenge: the prompt waits for the start screen.
+                run.Run("tap StartScreen.OnAdventurePressed", "wait 1", "tap LevelTile.OnPressedCell @1", "wait 1",
+                    "tap ScoreBar.AddScore 100", "tap ScoreBar.AddScore 1", "wait 3", "tap GameplayScreen.OnGameOverHomePressed", "wait 2");
+                Assert.False(Active<RatingWidget>());
+                run.Run("tap ChallengeScreen.OnBackClicked", "wait 1");
                 Assert.Contains("\"Enjoying the game?\"", run.Show("RatingWidget(Clone)"));
 
                 // A low rating asks for feedback: an e-mail naming the player.
@@ -62,6 +64,7 @@ namespace Game.Tests
 
                 // The next session's best score brings it back; five stars go to the store and unlock the skin.
                 run.Restart();
+                SaveDataManager.SetInt("times_beaten_highscore", 1);
                 EndlessGameOver(run);
                 run.Run("tap GameplayScreen.OnNoThanksPressed", "wait 1", "tap GameplayScreen.OnGameOverHomePressed", "wait 2");
                 run.Run("tap RatingWidget.OnStarPressed 5");
