@@ -75,6 +75,10 @@ public class Dice : BaseBehaviour
 	/// non-zero.
 	/// </summary>
 	private static int s_animating;
+	/// <summary>
+	/// This die's moves still in s_animating; given back if it is destroyed before they end.
+	/// </summary>
+	private int m_animating;
 
 	private State m_state;
 
@@ -86,7 +90,6 @@ public class Dice : BaseBehaviour
 	protected override void Awake()
 	{
 		base.Awake();
-		s_animating = 0;
 		m_animator = GetComponent<UI.UIAnimator>();
 
 		m_image = GetComponent<Image>();
@@ -97,6 +100,7 @@ public class Dice : BaseBehaviour
 	protected override void OnDestroy()
 	{
 		base.OnDestroy();
+		s_animating -= m_animating;
 		GameplayEvents.ActivateBomb -= HandleActivateBomb;
 		// Also unsubscribes the turn handler in case a bomb was armed but no turn has started
 		// since.
@@ -283,6 +287,7 @@ public void Generate(State state)
 		m_toScoreObject.SetActive(true);
 
 		++s_animating;
+		++m_animating;
 		
 		while(timer < m_animationLength)
 		{
@@ -315,11 +320,13 @@ public void Generate(State state)
 		Die();
 
 		--s_animating;
+		--m_animating;
 	}
 
 	public IEnumerator AnimateToLocation(Vector3 target, float speed = 0.5f)
 	{
 		++s_animating;
+		++m_animating;
 
 		while(Vector3.Distance(transform.position, target) > Mathf.Epsilon)
 		{
@@ -329,6 +336,7 @@ public void Generate(State state)
 		}
 
 		--s_animating;
+		--m_animating;
 	}
 
 	public void Die()

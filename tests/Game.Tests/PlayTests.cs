@@ -171,6 +171,13 @@ namespace Game.Tests
                 run.Run("tap GameplayScreen.OnPauseMenuQuitPressed", "wait 1");
                 Assert.Contains("PlayButton", run.Show("StartScreen(Clone)"));
                 Assert.Null(Object.FindObjectOfType<GameplayScreen>());
+
+                // Back while a ten's dice fly, then Retry: the new game's dice still drop.
+                Saved("36...|.....|.....|.....|.....", 0, Single(1), Single(1), Single(1));
+                GameSettingsManager.Instance.GetGameSettings().levelSettings.shapeProbabilities = new float[] { 1, 0, 0 };
+                run.Run("tap StartScreen.OnPlayPressed", "wait 1", "drag 240 340 540 1205", "wait 0.3", "back",
+                    "tap GameplayScreen.OnPauseRestartSelected", "tap GameplayScreen.OnPauseMenuRetryPressed", "wait 3", "drag 240 340 320 985", "wait 1");
+                Assert.Matches(@"^\.{5}\|\.{5}\|\d\.{4}\|", Board());
                 Assert.Equal("", run.Errors);
             }
         }
