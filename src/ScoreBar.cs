@@ -813,6 +813,8 @@ public class ScoreBar : BaseBehaviour
         // Slot 0 is saved with the score, which still holds this game's value at this point.
         Save(m_undosUsed);
         SaveAnalyticVariables();
+        // Saved as not over for the next game; this one takes no more score until a restart or a bomb.
+        m_gameOver = true;
 
         // Activate any reward that depends upon certain stars reached
         ThemeManager.Instance.CheckStarReward(StarsCount());

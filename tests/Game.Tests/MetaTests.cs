@@ -43,7 +43,9 @@ namespace Game.Tests
                 Assert.Contains("Requirement1 (340,1550) \"45\"", screen);
                 Assert.Contains("Requirement3 (740,1550) \"110\"", screen);
 
-                run.Run("tap FTUE.OnButtonPress", "tap ScoreBar.AddScore 110", "tap ScoreBar.AddScore 1", "wait 3");
+                // A die still flying when the third star is reached adds nothing and ends nothing again.
+                run.Run("tap FTUE.OnButtonPress", "tap ScoreBar.AddScore 110", "tap ScoreBar.AddScore 1", "tap ScoreBar.AddScore 1", "wait 3");
+                Assert.Equal(1, SaveDataManager.GetInt("games_played"));
                 Assert.Contains("[ChallengeComplete]", run.Show("GameOverUI"));
                 Assert.Contains("NextLevelButton", run.Show("GameOverUI"));
                 Assert.Equal(3, SaveDataManager.GetInt("maxStars2"));
