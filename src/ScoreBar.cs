@@ -273,7 +273,7 @@ public class ScoreBar : BaseBehaviour
         GameplayEvents.ActivateBomb -= HandleActivateBomb;
         int currentLevelNumber = LevelManager.Instance.GetLevelNumber();
 
-        SaveDataManager.SetString("game_time" + currentLevelNumber, GetCurrentGameLength().ToString());
+        SaveDataManager.SetString("game_time" + currentLevelNumber, GetCumulativeGameLength().ToString());
         PlayerPrefs.SetInt(SAVE_TURNSCOMPLETED, m_turnsCompleted);
     }
 
@@ -284,7 +284,7 @@ public class ScoreBar : BaseBehaviour
             int currentLevelNumber = LevelManager.Instance.GetLevelNumber();
 
             PlayerPrefs.SetInt(SAVE_TURNSCOMPLETED, m_turnsCompleted);
-            SaveDataManager.SetString("game_time" + currentLevelNumber, GetCurrentGameLength().ToString());
+            SaveDataManager.SetString("game_time" + currentLevelNumber, GetCumulativeGameLength().ToString());
         }
         else
         {

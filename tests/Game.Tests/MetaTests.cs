@@ -196,9 +196,10 @@ namespace Game.Tests
                     Assert.Equal(new[] { "video" }, ads.Shown);
                     Assert.Equal(0, PlayerPrefs.GetInt(GameSettingsUtils.GAMES_SINCE_LAST_INTERSTITIAL));
 
-                    // Long play: the timed popup offers a video at the next turn.
+                    // Long play, kept over a pause and a visit to the collection: the timed popup offers a video at the next turn.
                     SaveDataManager.SetString("game_time-1", "400000");
-                    run.Run("tap StartScreen.OnPlayPressed", "wait 1");
+                    run.Run("tap StartScreen.OnPlayPressed", "wait 1", "pause", "resume", "tap GameplayScreen.OnResumePressed", "wait 1",
+                        "tap GameplayScreen.OnCollectionScreenPressed", "wait 1", "tap ShopScreen.OnBackClicked", "wait 1");
                     ScoreBar bar = UnityEngine.Object.FindObjectOfType<ScoreBar>();
                     typeof(ScoreBar).GetField("m_currentSessionStarted", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(bar, Date.GetEpochTimeMills() - 200000);
                     // A die of the middle group onto the centre cell (the group is held 75 px above the pointer).
