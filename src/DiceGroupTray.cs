@@ -85,9 +85,8 @@ public class DiceGroupTray : BaseBehaviour
 	{
 		var settings = MonoSingleton<GameSettingsManager>.Instance.GetGameSettings();
 
-		// Wipes every undo slot from 0 to numUndos-1. The -1 slot that GroupPlaced and Undo use is
-		// not cleared here.
-		for (int u = 0; u < settings.numUndos; u++)
+		// Wipes the -1 slot that GroupPlaced and Undo use and every undo slot from 0 to numUndos-1.
+		for (int u = -1; u < settings.numUndos; u++)
 		{
 			for (int i = 0; i < m_spawnPoints.Length; i++)
 			{

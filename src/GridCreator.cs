@@ -85,7 +85,11 @@ public class GridCreator : BaseBehaviour
     /// </summary>
     private void HandleRewardAdAvailability(bool available)
     {
-        m_undoButton.interactable = m_canUndo > 0 && available;
+        // With undo ads blocked an undo needs no ad, so ad readiness leaves the button alone.
+        if (!MonoSingleton<GameSettingsManager>.Instance.ShouldBlockUndoAds())
+        {
+            m_undoButton.interactable = m_canUndo > 0 && available;
+        }
     }
 
     public void ReloadGrid()

@@ -837,44 +837,44 @@ public class ScoreBar : BaseBehaviour
 
     private void SendGameoverAdEvents()
     {
-        // The checks use "greater than" and do not exclude each other. A score of 600 sends the
-        // 100, 200, 300 and 500 events, and a score of exactly 100 sends none.
-        if (m_score > 100)
+        // The checks do not exclude each other. A score of 600 sends the 100, 200, 300 and 500
+        // events, and a score of exactly 100 sends the 100 one.
+        if (m_score >= 100)
         {
             Dispatcher.SendAdEvent("score_100_or_more");
         }
 
-        if (m_score > 200)
+        if (m_score >= 200)
         {
             Dispatcher.SendAdEvent("score_200_or_more");
         }
 
-        if (m_score > 300)
+        if (m_score >= 300)
         {
             Dispatcher.SendAdEvent("score_300_or_more");
         }
 
-        if (m_score > 500)
+        if (m_score >= 500)
         {
             Dispatcher.SendAdEvent("score_500_or_more");
         }
 
-        if (m_score > 750)
+        if (m_score >= 750)
         {
             Dispatcher.SendAdEvent("score_750_or_more");
         }
 
-        if (m_score > 1000)
+        if (m_score >= 1000)
         {
             Dispatcher.SendAdEvent("score_1000_or_more");
         }
 
-        if (m_score > 1500)
+        if (m_score >= 1500)
         {
             Dispatcher.SendAdEvent("score_1500_or_more");
         }
 
-        if (m_score > 2000)
+        if (m_score >= 2000)
         {
             Dispatcher.SendAdEvent("score_2000_or_more");
         }
