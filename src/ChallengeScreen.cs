@@ -108,9 +108,9 @@ public class ChallengeScreen : UI.Screen
         }
         else
         {
-            // For example, level 27 gives levelRelative 7, so the offset is 7 * -100 = -700 local
+            // For example, level 27 gives levelRelative 7, so the offset is 2 * -100 = -200 local
             // units. The chunk shifts down so the level comes into view.
-            m_initialOffset = levelRelative * BETWEEN_LEVELS_OFFSET;
+            m_initialOffset = (levelRelative - 5) * BETWEEN_LEVELS_OFFSET;
         }
     }
 
@@ -122,9 +122,6 @@ public class ChallengeScreen : UI.Screen
     protected override void OnEnable()
     {
         base.OnEnable();
-        // Sends this event every time the screen is enabled, not only when the out-of-lives popup
-        // appears.
-        Dispatcher.SendEvent("out_of_lives_popup");
     }
 
     void StarsCount()
@@ -227,8 +224,11 @@ public class ChallengeScreen : UI.Screen
             DestroyChunk(m_middleChunk);
             DestroyChunk(m_bottomChunk);
 
+            // The target chunk goes where the animated scroll leaves it, not at the first offset.
+            m_initialOffset = 0f;
             // Generate the middle chunk
             GenerateInitialChunks(chunkIndex);
+            ConfigureLevels();
         }
     }
 
@@ -271,6 +271,7 @@ public class ChallengeScreen : UI.Screen
         if (noLives)
         {
             m_noLivesPopup.SetActive(true);
+            Dispatcher.SendEvent("out_of_lives_popup");
         }
         else
         {

@@ -42,6 +42,9 @@ public class OtherGameCell : MonoBehaviour
     {
         WWW www = new WWW(url);
         yield return www;
+        // A failed download keeps the tile's sprite.
+        if (!string.IsNullOrEmpty(www.error))
+            yield break;
         // Builds a sprite over the whole downloaded texture with a centred pivot.
         m_image.sprite = Sprite.Create(www.texture, new Rect(0.0f, 0.0f, www.texture.width, www.texture.height), new Vector2(0.5f, 0.5f));
     }

@@ -51,7 +51,7 @@ public class RankingWidget : BaseBehaviour
 			{
 				RankingCell cell = null;
 				// Existing cells are reused by index and new ones are added only when the list
-				// grows. Surplus cells from a longer earlier result are not removed.
+				// grows.
 				if(m_cells.Count > a)
 				{
 					cell = m_cells[a];
@@ -68,6 +68,13 @@ public class RankingWidget : BaseBehaviour
 				// The array index is passed as the rank, so the order the server returns decides
 				// the crown and row shading.
 				cell.Configure(leaderboardData.data[a], a);
+			}
+
+			// Cells left over from a longer earlier result go.
+			for(int a = m_cells.Count - 1 ; a >= leaderboardData.data.Length ; a--)
+			{
+				Destroy(m_cells[a].gameObject);
+				m_cells.RemoveAt(a);
 			}
 		}
 	}

@@ -384,6 +384,11 @@ public class StartScreen : UI.Screen
         }
         else
         {
+            // A ban cached from an earlier session turned ranking off in Awake.
+            if (m_facebookBanned && !s_expertMode)
+            {
+                m_ranking.PlayAnimation(ANIM_RANKINGBUTTONTURNON);
+            }
             PlayerPrefs.SetInt(FB_BANNED_KEY, 0);
             m_facebookBanned = false;
         }
@@ -832,6 +837,7 @@ public class StartScreen : UI.Screen
         if(m_animator.GetCurrentAnim() == ANIM_POPUPEXPERTIN)
         {
             m_animator.PlayAnimation(ANIM_POPUPEXPERTOUT);
+            m_isPopupBuyExpertMode = false;
         }
 
         m_loader.gameObject.SetActive(false);
@@ -880,6 +886,7 @@ public class StartScreen : UI.Screen
         if (result == ProductManager.PurchaseResult.SUCCESS)
         {
             m_animator.PlayAnimation(ANIM_POPUPEXPERTOUT);
+            m_isPopupBuyExpertMode = false;
 
             Dispatcher.SendEvent("expert_mode_purchased", "location", "home_screen");
 

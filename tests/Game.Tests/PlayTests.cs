@@ -275,7 +275,7 @@ namespace Game.Tests
                 LevelManager.Instance.SetCurrentLevelComplete(3);
                 run.Run("tap StartScreen.OnAdventurePressed", "wait 0.1");
                 Assert.Equal("Star-1to3", Tile("10"));
-                Assert.Contains("LevelName (380,595) \"11\"", run.Show("Map"));
+                Assert.Contains("LevelName (380,1028) \"11\"", run.Show("Map"));
                 run.Run("wait 2");
                 Assert.Contains("LevelName (380,75) \"11\"", run.Show("Map"));
                 Assert.Equal("", run.Errors);
