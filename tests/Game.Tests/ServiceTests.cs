@@ -17,7 +17,7 @@ namespace Game.Tests
     {
         static string PlayerId(GameRun run)
         {
-            run.WaitFor(() => run.Server.Players.Count > 0);
+            run.WaitFor(() => PlayerHandler.Instance.HasAuthPlayer());
             return (string)run.Server.Players.Single()["id"];
         }
 
