@@ -236,6 +236,7 @@ namespace Core.Utils
             if (m_data.ContainsKey(key))
             {
                 m_data.Remove(key);
+                m_savedToDisk = false;
                 SaveToDisk();
             }
 
@@ -263,6 +264,9 @@ namespace Core.Utils
 
         protected void CompareData(Hashtable serverData)
         {
+            // The server data changes m_data outside SetValue, so the disk copy is out of date.
+            m_savedToDisk = false;
+
             // With no local data, or when forced, the server table replaces m_data whole. The flag
             // is reset so the force applies to one load only.
             if( m_data == null || m_data.Count == 0 || m_forceKeepDataFromServer )
