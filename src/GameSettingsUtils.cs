@@ -98,13 +98,11 @@ public class GameSettingsUtils : MonoSingleton<GameSettingsUtils>
         if (paused)
         {
             GameSettings settings = GameSettingsManager.Instance.GetGameSettings();
-            // Only pushNotificationInfos is null-checked, yet the in-progress branch reads
-            // inProgressPushNotificationInfos.
             if (settings.pushNotificationInfos != null)
             {
-                // A saved value of 1 picks the in-progress reminder set instead of the general
-                // one.
-                if (SaveDataManager.GetInt("game_in_progress_key", 0) == 1)
+                // A saved value of 1 picks the in-progress reminder set, where the settings have
+                // one, instead of the general one.
+                if (SaveDataManager.GetInt("game_in_progress_key", 0) == 1 && settings.inProgressPushNotificationInfos != null)
                 {
                     for (int i = 0; i < settings.inProgressPushNotificationInfos.Length; ++i)
                     {
