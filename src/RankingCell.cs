@@ -51,6 +51,9 @@ public class RankingCell : BaseBehaviour
 		// The image is downloaded in a second step from the URL returned by the Graph call.
 		WWW www = new WWW(url);
 		yield return www;
+		// A failed download leaves the picture unset too.
+		if(!string.IsNullOrEmpty(www.error))
+			yield break;
 		m_profilePic.texture = www.texture;
 	}
 }
