@@ -124,6 +124,6 @@ public class MenuObserver : MonoSingleton<MenuObserver>
 
 	private static bool IsShowing(ScreenID screen)
 	{
-		return screen == ScreenID.START_SCREEN && FindObjectOfType<StartScreen>() != null;
+		return screen == ScreenID.START_SCREEN && UI.ScreenManager.Instance.GetCurrentScreen() is StartScreen;
 	}
 }
